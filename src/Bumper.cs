@@ -64,7 +64,7 @@ internal class BumperFx : MonoBehaviour
     /// <summary>
     /// Looked up once across all bumpers, on the first hit anywhere.
     /// </summary>
-    private static Sounds.SplitScreenAudioAudioClipCollection _soft, _strong;
+    private static global::Sounds.SplitScreenAudioAudioClipCollection _soft, _strong;
     private Transform _visual;
     private Vector3 _baseScale;
     private Transform[] _colliders;
@@ -86,11 +86,11 @@ internal class BumperFx : MonoBehaviour
     {
         if (_soft == null)
         {
-            var all = Resources.FindObjectsOfTypeAll<Sounds.SplitScreenAudioAudioClipCollection>();
+            var all = Resources.FindObjectsOfTypeAll<global::Sounds.SplitScreenAudioAudioClipCollection>();
             _soft = all.FirstOrDefault(c => c.name == "SoftBounceClipCollection");
             _strong = all.FirstOrDefault(c => c.name == "StrongBounceClipCollection");
         }
-        Sounds.SplitScreenAudio.SplitScreenAudioManager.PlayClipAtPoint(
+        global::Sounds.SplitScreenAudio.SplitScreenAudioManager.PlayClipAtPoint(
             transform.position, strength > 0.5f ? _strong : _soft, 1f, 1f);
 
         // A new hit restarts the wobble rather than stacking; amount runs from 0.15 at strength 0

@@ -3,7 +3,8 @@ using UnityEngine;
 
 namespace EvenMoreCards;
 
-// Trigger zone along a launch tube's bore. A car entering it pulses the mouths and sets off the boom.
+// Trigger zone along a launch tube's bore. A car entering it pulses the mouths and sets off the boom;
+// leaving, it is fired out the end it leaves by.
 internal class LaunchZone : MonoBehaviour
 {
     private static AudioClip _boom;
@@ -49,11 +50,22 @@ internal class LaunchZone : MonoBehaviour
         }
         if (_boom != null)
         {
-            AudioSource.PlayClipAtPoint(_boom, transform.position);
+            AudioSource.PlayClipAtPoint(_boom, transform.position, Plugin.CannonVolume.Value);
         }
         else
         {
             Plugin.Log.LogWarning("Boom clip not in bundle; boosting silently.");
+        }
+    }
+
+    // LaunchSpeed along the tube's axis, out the end the car leaves by, plus LaunchLift upward.
+    private void OnTriggerExit(Collider other)
+    {
+        SphereCarController car = other.GetComponentInParent<SphereCarController>();
+        if (car != null)
+        {
+            Vector3 axis = transform.up * Mathf.Sign(Vector3.Dot(car.sphereRigidbody.position - transform.position, transform.up));
+            car.sphereRigidbody.velocity = axis * Plugin.LaunchSpeed.Value + Vector3.up * Plugin.LaunchLift.Value;
         }
     }
 }

@@ -10,6 +10,7 @@ using Obstacles.ObstacleAffixes;
 using Player;
 using Sounds.SplitScreenAudio;
 using UnityEngine;
+using Random = UnityEngine.Random;
 
 namespace EvenMoreCards;
 

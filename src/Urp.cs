@@ -5,11 +5,9 @@ using BepInEx.Configuration;
 using BepInEx.Logging;
 
 using UnityEngine;
-using UnityEngine.Animations;
 using UnityEngine.Rendering;
 
 using Game;
-using Level;
 using Player;
 using Unity.Netcode;
 
