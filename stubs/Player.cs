@@ -86,7 +86,6 @@ public class SphereCarController : MonoBehaviour
     }
 
     public void UnregisterModifiers(Object source) => _modifiers.RemoveAll(m => m.source == source);
-    public bool HasModifier(CarModifier modifier) => _modifiers.Any(m => m.modifier == modifier);
     public void DisableJumpFromModifier(bool disable) => _jumpDisabled = disable;
 
     public void AddScale(Vector3 scale, CarModifier.ModifierValueType type)
@@ -127,9 +126,9 @@ public class SphereCarController : MonoBehaviour
         var velocity = sphereRigidbody.velocity;
         if (OnGround)
         {
+            var along = Vector3.Dot(velocity, transform.forward);
             transform.rotation = Quaternion.AngleAxis(_steer * TurnDegreesPerSecond * dt, _up) * transform.rotation;
             var forward = transform.forward;
-            var along = Vector3.Dot(velocity, forward);
             if (_reverse > 0f) along = Mathf.MoveTowards(along, -maxSpeed * 0.5f, 2f * speed * _reverse * dt);
             else if (_acceleration > 0f) along = Mathf.MoveTowards(along, maxSpeed, speed * _acceleration * dt);
             if (along < maxSpeed) along = Mathf.Min(maxSpeed, along + _push * dt);

@@ -76,6 +76,7 @@ public struct Quaternion
         return AngleAxis(MathF.Acos(dot) * Mathf.Rad2Deg, Vector3.Cross(a, b));
     }
 
+    internal Quaternion normalized => new(N.Quaternion.Normalize(ToNumerics()));
     public static Quaternion Inverse(Quaternion q) => new(N.Quaternion.Inverse(q.ToNumerics()));
     public static Quaternion Slerp(Quaternion a, Quaternion b, float t) =>
         new(N.Quaternion.Slerp(a.ToNumerics(), b.ToNumerics(), Mathf.Clamp01(t)));

@@ -290,7 +290,7 @@ public class Transform : Component, IEnumerable
     private readonly List<Transform> _children = new();
 
     public Vector3 localPosition { get => _localPosition; set => _localPosition = value; }
-    public Quaternion localRotation { get => _localRotation; set => _localRotation = value; }
+    public Quaternion localRotation { get => _localRotation; set => _localRotation = value.normalized; }
     public Vector3 localScale { get => _localScale; set => _localScale = value; }
     public Transform parent { get => _parent; set => SetParent(value); }
     public Transform root => _parent == null ? this : _parent.root;
@@ -307,7 +307,7 @@ public class Transform : Component, IEnumerable
     public Quaternion rotation
     {
         get => _parent == null ? _localRotation : _parent.rotation * _localRotation;
-        set => _localRotation = _parent == null ? value : Quaternion.Inverse(_parent.rotation) * value;
+        set => _localRotation = (_parent == null ? value : Quaternion.Inverse(_parent.rotation) * value).normalized;
     }
 
     public Vector3 lossyScale => _parent == null ? _localScale : Vector3.Scale(_parent.lossyScale, _localScale);
