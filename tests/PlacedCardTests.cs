@@ -63,7 +63,9 @@ public class PlacedCardTests
         Assert.DoesNotContain("Sound: Boom", Touch(1f));
         Assert.Equal(new Vector3(0f, 45f + 15f, 0f), car.sphereRigidbody.velocity);
         for (var i = 0; i < 25; i++) EngineLoop.Frame();
-        Assert.Contains("Sound: Boom", Touch(1f));
+        Plugin.CannonVolume.Value = 0.5f;
+        try { Assert.Contains("Sound: Boom (volume 0.50", Touch(1f)); }
+        finally { Plugin.CannonVolume.Value = 1f; }
     }
 
     [Fact]
