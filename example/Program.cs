@@ -131,9 +131,10 @@ public static class Example
             foreach (var collider in obstacle.GetComponentsInChildren<Collider>().Where(c => c.enabled))
                 foreach (var car in GameManager.Players.Select(p => p.controller))
                 {
+                    var body = car.GetComponent<Collider>();
                     car.transform.position = collider.bounds.center;
-                    collider.gameObject.SendMessage("OnTriggerEnter", car.GetComponent<Collider>());
-                    collider.gameObject.SendMessage("OnTriggerExit", car.GetComponent<Collider>());
+                    collider.gameObject.SendMessage("OnTriggerEnter", body);
+                    collider.gameObject.SendMessage("OnTriggerExit", body);
                 }
     }
 

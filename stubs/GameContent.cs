@@ -94,7 +94,7 @@ public static class GameContent
         var laserCard = Card("LaserObstacle", laser, rarity: Rarity.Rare);
         laserCard.isFullArt = true;
         laserCard.overrideBackGroundMaterial = Look(_lit, "LaserCard", "_BaseColor", new Color(0.1f, 0f, 0.2f));
-        laserCard.overrideBackGroundMaterialTexture = Sprite.Create(new Texture2D(512, 512, TextureFormat.RGBA32, false) { name = "LaserCardBack" }, new Rect(0f, 0f, 512f, 512f), new Vector2(0.5f, 0.5f));
+        laserCard.overrideBackGroundMaterialTexture = Picture("LaserCardBack");
         var donutCard = Card("DonutObstacle", donut);
         donutCard.allowedAffixes = new[] { moving };
         var turbo = Prefab("TurboExtra", typeof(ObstacleGameModifier));
@@ -138,7 +138,7 @@ public static class GameContent
         card.mainContainer = (RectTransform)main.transform;
         card.rotationEasing = new[] { main.GetComponent<EasedRotation>() };
         card.backgroundImage = Ui<Image>(main, "Background");
-        card.backgroundImage.sprite = Sprite.Create(new Texture2D(512, 512, TextureFormat.RGBA32, false) { name = "CardFront" }, new Rect(0f, 0f, 512f, 512f), new Vector2(0.5f, 0.5f));
+        card.backgroundImage.sprite = Picture("CardFront");
         card.backgroundMainContainer = Ui<RectTransform>(main, "BackgroundMain");
         card.backgroundMainContainer.offsetMin = new Vector2(6f, 6f);
         card.backgroundMainContainer.offsetMax = new Vector2(-6f, -6f);
@@ -231,6 +231,9 @@ public static class GameContent
         material.SetColor(colorProperty, color);
         return material;
     }
+
+    private static Sprite Picture(string name) =>
+        Sprite.Create(new Texture2D(512, 512, TextureFormat.RGBA32, false) { name = name }, new Rect(0f, 0f, 512f, 512f), new Vector2(0.5f, 0.5f));
 
     private static Surface MakeSurface(string name, Material material, params CarModifier[] modifiers)
     {

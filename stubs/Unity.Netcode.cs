@@ -12,14 +12,13 @@ public class NetworkManager : MonoBehaviour
 
     public static NetworkManager Singleton { get; private set; }
     public bool IsServer { get; private set; }
-    public bool IsHost { get; private set; }
     public bool IsListening { get; private set; }
     public ulong LocalClientId => 0;
 
     public bool StartHost()
     {
         Singleton = this;
-        IsServer = IsHost = IsListening = true;
+        IsServer = IsListening = true;
         return true;
     }
 
@@ -31,7 +30,6 @@ public class NetworkBehaviour : MonoBehaviour
     public ulong NetworkObjectId { get; internal set; }
     public ulong OwnerClientId { get; set; }
     public bool IsOwner => NetworkManager.Singleton != null && OwnerClientId == NetworkManager.Singleton.LocalClientId;
-    public bool IsServer => NetworkManager.Singleton != null && NetworkManager.Singleton.IsServer;
 }
 
 public class NetworkVariable<T>

@@ -2,7 +2,6 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Reflection;
-using BepInEx.Configuration;
 using Game;
 using HarmonyLib;
 using Menus.UI;
@@ -172,7 +171,7 @@ public class LoadAndRegisterTests
     public void ForceInDraft_DealsOurCardsNewestFirst()
     {
         Play.NewGame();
-        var force = Traverse.Create(typeof(Plugin)).Field("_forceInDraft").GetValue<ConfigEntry<bool>>();
+        var force = Play.ForceInDraft;
         var newest = Cards.All.AsEnumerable().Reverse().Take(4).Select(c => c.Asset).ToArray();
         Assert.NotEqual(newest, ObstacleManager.instance.GetRandomObstaclesDescriptions(4).Item1.Select(d => d.Item2));
         force.Value = true;

@@ -1,8 +1,10 @@
 using System;
 using System.IO;
 using System.Linq;
+using BepInEx.Configuration;
 using EvenMoreCards;
 using Game;
+using HarmonyLib;
 using Obstacles;
 using Player;
 using UnityEngine;
@@ -44,6 +46,7 @@ internal static class Play
         return writer.ToString();
     }
 
+    public static ConfigEntry<bool> ForceInDraft => Traverse.Create(typeof(Plugin)).Field("_forceInDraft").GetValue<ConfigEntry<bool>>();
     public static Card Card(string name) => Cards.All.First(c => c.Name == name);
     public static SphereCarController Car(int index) => GameManager.Players[index].controller;
     public static T Placed<T>() where T : Obstacle => ObstacleManager.AllObstacles.OfType<T>().First();

@@ -1,5 +1,4 @@
 using System.Linq;
-using BepInEx.Configuration;
 using Game;
 using HarmonyLib;
 using Menus.UI;
@@ -40,7 +39,7 @@ public class RandomCardTests
         Assert.Contains($"'{card}' -> '{rolled.name}'", log);
         Assert.Matches(@"picked '.+' after 2\.2\d s; placing after 3\.2\d s", log);
         Assert.Contains("from CardRotateEnd", log);
-        Assert.Equal(rolled, ObstacleManager.AllObstacles.First().description);
+        Assert.Equal(rolled, Play.Placed<Obstacle>().description);
         Assert.NotEqual(banned, rolled);
         Assert.DoesNotContain(Cards.All, c => c.RandomFrom != null && c.Asset == rolled);
         var flipped = Element(slot);
@@ -71,7 +70,7 @@ public class RandomCardTests
     {
         Play.NewGame();
         var banned = ObstacleManager.instance.bannedByLobby;
-        var force = Traverse.Create(typeof(Plugin)).Field("_forceInDraft").GetValue<ConfigEntry<bool>>();
+        var force = Play.ForceInDraft;
         var randomItem = Play.Card("Random Item").Asset;
         banned.UnionWith(ObstacleManager.instance.allowedObstacleDescriptions.Where(d => d.type != ObstacleType.Extra && Cards.All.All(c => c.RandomFrom == null || c.Asset != d)));
         force.Value = true;
@@ -80,7 +79,7 @@ public class RandomCardTests
             var log = Play.Round("Random Item");
             Assert.Contains("'Random Item': nothing to roll (the lobby's rules ban every candidate); it stays as it is.", log);
             Assert.Matches(@"picked 'Random Item' after 2\.0\d s", log);
-            Assert.Equal(randomItem, ObstacleManager.AllObstacles.First().description);
+            Assert.Equal(randomItem, Play.Placed<Obstacle>().description);
         }
         finally
         {
