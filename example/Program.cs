@@ -72,6 +72,7 @@ public static class Example
             Elements.Add(Object.Instantiate(GameContent.SelectionElement).GetComponent<ObstacleSelectionElement>());
             Elements[i].SetIndex(i);
             Elements[i].Init(draw[i].Item2, affixes[i].Item2);
+            Console.WriteLine($"Slot {i + 1}: '{Elements[i].nameLabel.text}', \"{Elements[i].descriptionLabel.text}\"");
         }
 
         // Player 1 picks the card and player 2 the next slot; frames run until the pick goes

@@ -59,10 +59,17 @@ namespace BepInEx.Configuration
             }
         }
 
-        public ConfigEntry<T> Bind<T>(string section, string key, T defaultValue, string description) =>
-            new(_values.TryGetValue((section, key), out var text)
-                ? (T)Convert.ChangeType(text, typeof(T), CultureInfo.InvariantCulture)
-                : defaultValue);
+        // A value that can't be read as T leaves the default, with a warning naming the setting.
+        public ConfigEntry<T> Bind<T>(string section, string key, T defaultValue, string description)
+        {
+            if (!_values.TryGetValue((section, key), out var text)) return new(defaultValue);
+            try { return new((T)Convert.ChangeType(text, typeof(T), CultureInfo.InvariantCulture)); }
+            catch (FormatException)
+            {
+                new ManualLogSource("BepInEx").LogWarning($"[{section}] {key} = {text} can't be read as {typeof(T).Name}; using the default, {defaultValue}.");
+                return new(defaultValue);
+            }
+        }
     }
 
     public class ConfigEntry<T>

@@ -1,6 +1,6 @@
 // Stand-in for the game's Game namespace: the game manager with its states, players and draft.
-// A slot goes to the first player who picks it; once every player holds one, the game waits a
-// moment and moves on to placing.
+// A slot goes to the first player who picks it; once every player holds one, the game's own
+// frame waits a moment and moves on to placing, once a draft.
 using System.Collections;
 using System.Linq;
 using System.Runtime.CompilerServices;
@@ -24,10 +24,18 @@ public class GameManager : MonoBehaviour
     private PlayerData[] _playerObstaclesSelection = new PlayerData[0];
     private (int, ObstacleDescription)[] _obstaclesToSelect = new (int, ObstacleDescription)[0];
     private (int, ObstacleAffixDescription)[] _obstacleAffixDescriptions = new (int, ObstacleAffixDescription)[0];
+    private bool _movingOn;
 
     public GameState state { get; private set; }
 
     private void Awake() => instance = this;
+
+    private void Update()
+    {
+        if (_movingOn || state != GameState.ObstacleSelection || !Players.All(p => p.selectedObstacleIndex.Value >= 0)) return;
+        _movingOn = true;
+        StartCoroutine(WaitAndGoToPlacingObstacles());
+    }
 
     // A round starts with every player alive.
     public void SetState(GameState newState)
@@ -44,6 +52,7 @@ public class GameManager : MonoBehaviour
         _obstaclesToSelect = obstacles;
         _obstacleAffixDescriptions = affixes;
         _playerObstaclesSelection = new PlayerData[obstacles.Length];
+        _movingOn = false;
         networkVariables.obstaclesToSelectIndices.Clear();
         networkVariables.obstaclesModifiersIndices.Clear();
         foreach (var (index, _) in obstacles) networkVariables.obstaclesToSelectIndices.Add(index);
@@ -58,7 +67,6 @@ public class GameManager : MonoBehaviour
             _playerObstaclesSelection[obstacleDescriptionIndex] != null || player.selectedObstacleIndex.Value >= 0) return;
         _playerObstaclesSelection[obstacleDescriptionIndex] = player;
         player.selectedObstacleIndex.Value = obstacleDescriptionIndex;
-        if (Players.All(p => p.selectedObstacleIndex.Value >= 0)) StartCoroutine(WaitAndGoToPlacingObstacles());
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]

@@ -47,8 +47,22 @@ public class RandomCardTests
         fresh.Init(rolled, affix);
         Assert.Equal(Look(fresh), Look(flipped));
         Object.Destroy(fresh.gameObject);
-        Assert.Contains("placing after 1.00 s", Play.Round("No Brakes"));
+        Assert.Matches(@"placing after 1\.0\d s", Play.Round("No Brakes"));
         return rolled;
+    }
+
+    // With ForceInDraft, player 2's pick, the last of the draft, is Random Modifier.
+    [Fact]
+    public void RandomCard_PickedLast_HoldsItsOwnDraftOnly()
+    {
+        Play.NewGame();
+        Play.ForceInDraft.Value = true;
+        string log;
+        try { log = Play.Round("Drunk"); }
+        finally { Play.ForceInDraft.Value = false; }
+        Assert.Contains("'Random Modifier' -> '", log);
+        Assert.Matches(@"placing after 3\.2\d s", log);
+        Assert.Matches(@"placing after 1\.0\d s", Play.Round("No Brakes"));
     }
 
     [Fact]
