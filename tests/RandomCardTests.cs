@@ -19,6 +19,15 @@ public class RandomCardTests
         e.backgroundGraphic.enabled, e.rarityIconHolder.gameObject.activeSelf, e.backgroundMainContainer.offsetMin, e.nameContainer.anchoredPosition,
         e.nameLabel.text, Quaternion.Angle(e.mainContainer.rotation, Quaternion.identity) < 0.1f);
 
+    // A round whose draw deals no random card, so no pick in it is rolled.
+    private static string PlainRound(string card)
+    {
+        var banned = ObstacleManager.instance.bannedByLobby;
+        banned.UnionWith(Cards.All.Where(c => c.RandomFrom != null).Select(c => c.Asset));
+        try { return Play.Round(card); }
+        finally { banned.Clear(); }
+    }
+
     // Plays the card in a lobby that bans Peas Everywhere; gives the description player 1's slot
     // became, after checking what every roll shows: the lobby allows it, the server's arrays and
     // the network agree, the log names it, it is placed, and the card flipped to it on a fresh look.
@@ -47,7 +56,7 @@ public class RandomCardTests
         fresh.Init(rolled, affix);
         Assert.Equal(Look(fresh), Look(flipped));
         Object.Destroy(fresh.gameObject);
-        Assert.Matches(@"placing after 1\.0\d s", Play.Round("No Brakes"));
+        Assert.Matches(@"placing after 1\.0\d s", PlainRound("No Brakes"));
         return rolled;
     }
 
@@ -62,7 +71,7 @@ public class RandomCardTests
         finally { Play.ForceInDraft.Value = false; }
         Assert.Contains("'Random Modifier' -> '", log);
         Assert.Matches(@"placing after 3\.2\d s", log);
-        Assert.Matches(@"placing after 1\.0\d s", Play.Round("No Brakes"));
+        Assert.Matches(@"placing after 1\.0\d s", PlainRound("No Brakes"));
     }
 
     [Fact]
