@@ -42,8 +42,9 @@ internal static class Shrink
     [HarmonyPostfix]
     private static void Apply(SphereCarController __instance)
     {
-        // At full size no scale modifier is added.
-        if (_scale != 1f)
+        // At full size, or under a game manager that no Shrink has been played for, no scale
+        // modifier is added.
+        if (_scale != 1f && _hookedTo == GameManager.instance)
         {
             __instance.AddScale(Vector3.one * _scale, CarModifier.ModifierValueType.Multiplicative);
         }

@@ -170,7 +170,7 @@ public class ModifierCardTests
     }
 
     [Fact]
-    public void Shrink_StacksUntilTheGameIsSetUpAgainOrOver()
+    public void Shrink_StacksUntilTheGameIsSetUpAgainOrOverOrANewManagerAppears()
     {
         Play.NewGame();
         var keep = 1f - Plugin.ShrinkPercent.Value / 100f;
@@ -186,6 +186,17 @@ public class ModifierCardTests
             EngineLoop.Frame();
             Assert.Equal(1f, Play.Car(0).transform.localScale.x);
         }
+        // A game left without a game-over, then a new game under a new manager, with no Shrink
+        // play yet; the other tests go on under the first manager.
+        Play.Round("-10%");
+        var first = GameManager.instance;
+        var next = new GameObject("GameManager").AddComponent<GameManager>();
+        Play.NewGame();
+        Play.Round("No Brakes");
+        var scale = Play.Car(0).transform.localScale.x;
+        Object.Destroy(next.gameObject);
+        GameManager.instance = first;
+        Assert.Equal(1f, scale);
     }
 
     [Fact]
