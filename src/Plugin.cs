@@ -16,7 +16,7 @@ using Utils;
 
 namespace EvenMoreCards;
 
-[BepInPlugin("syteza.evenmorecards", "EvenMoreCards", "0.5.0")]
+[BepInPlugin(MyPluginInfo.PLUGIN_GUID, MyPluginInfo.PLUGIN_NAME, MyPluginInfo.PLUGIN_VERSION)]
 public class Plugin : BaseUnityPlugin
 {
     internal static ManualLogSource Log;
