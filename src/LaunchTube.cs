@@ -60,8 +60,8 @@ internal static class Launcher
     // The printed material keeps the body with its secondary colour set to the primary; a copy with the primary set to the secondary colours the rings. A dark tyre and an orange glow sit between them.
     private static void Reskin(Obstacle tube, LaunchZone launch)
     {
-        Mesh boret = Bundle.Get<Mesh>("Launcher");
-        if (boret == null)
+        Mesh mesh = Bundle.Get<Mesh>("Launcher");
+        if (mesh == null)
         {
             return; // no bundle mesh: the stock tube stays
         }
@@ -77,7 +77,7 @@ internal static class Launcher
             }
         }
 
-        tube.GetComponent<MeshFilter>().sharedMesh = boret;
+        tube.GetComponent<MeshFilter>().sharedMesh = mesh;
         MeshRenderer renderer = tube.GetComponent<MeshRenderer>();
         Material printed = renderer.sharedMaterial;
         // The copy is taken before printed is changed, so neon still holds the original secondary

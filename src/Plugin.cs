@@ -431,20 +431,20 @@ public class Plugin : BaseUnityPlugin
 
     [HarmonyPatch(typeof(ObstacleManager), "GetRandomObstaclesDescriptions")]
     [HarmonyPostfix]
-    private static void ForceCardsInDraft(ValueTuple<ValueTuple<int, ObstacleDescription>[], ValueTuple<int, ObstacleAffixDescription>[]> __result)
+    private static void ForceCardsInDraft(((int, ObstacleDescription)[], (int, ObstacleAffixDescription)[]) __result)
     {
-        var array = __result.Item1;
+        var slots = __result.Item1;
         var catalog = ObstacleManager.instance?.allowedObstacleDescriptions;
-        if (!_forceInDraft.Value || array == null || catalog == null) return;
+        if (!_forceInDraft.Value || slots == null || catalog == null) return;
         // Newest cards go first: the last card in Cards.All takes slot 0, the one before it slot
         // 1, and so on, until the draft or the list runs out.
         var mine = Cards.All.AsEnumerable().Reverse().ToList();
-        for (int i = 0; i < array.Length && i < mine.Count; i++)
+        for (int i = 0; i < slots.Length && i < mine.Count; i++)
         {
             int index = Array.IndexOf(catalog, mine[i].Asset);
             // A card whose Asset is not in the catalog, such as one without a carrier, leaves its
             // draft slot as the game rolled it.
-            if (index >= 0) array[i] = new(index, mine[i].Asset);
+            if (index >= 0) slots[i] = new(index, mine[i].Asset);
         }
     }
 

@@ -62,26 +62,26 @@ internal static class RandomCard
             return;
         }
 
-        var manager_ = ObstacleManager.instance;
-        var pool = manager_.allowedObstacleDescriptions;
+        var obstacles = ObstacleManager.instance;
+        var catalog = obstacles.allowedObstacleDescriptions;
 
         // Only the obstacles the card allows, that are not random cards themselves, and that the lobby's rules permit.
-        var pool_ = ObstacleManager.FilterDescriptionsWithGameRules(
-            pool.Where(d => d?.prefab != null && card.RandomFrom(d) && !IsRandom(d)).ToArray());
+        var pool = ObstacleManager.FilterDescriptionsWithGameRules(
+            catalog.Where(d => d?.prefab != null && card.RandomFrom(d) && !IsRandom(d)).ToArray());
         // With an empty pool the card keeps its random face. Reveal then waits WaitForRollSeconds
         // and lets the selection through unchanged.
-        if (pool_.Length == 0)
+        if (pool.Length == 0)
         {
             Plugin.Log.LogWarning($"'{card.Name}': nothing to roll (the lobby's rules ban every candidate); it stays as it is.");
             return;
         }
 
-        var index = manager_.GetRandomObstacleIndex(pool_);
+        var index = obstacles.GetRandomObstacleIndex(pool);
 
-        var dealt = pool[index];
+        var dealt = catalog[index];
         // A roll without an affix is index 0 with None, which the log line below also reads as "no
         // affix".
-        var affix = Random.value < manager_.obstacleModifierChance
+        var affix = Random.value < obstacles.obstacleModifierChance
             ? ObstacleAffixManager.GetRandomAffixWithIndex(dealt)
             : (0, ObstacleAffixManager.None);
 
