@@ -40,7 +40,7 @@ internal static class Buzzsaw
 
         if (_dark == null)
         {
-            _dark = Urp.Lit(new Color(0.08f, 0.08f, 0.09f), 0.4f, AxleHeight);
+            _dark = Urp.Lit(new Color(0.08f, 0.08f, 0.09f), 0.4f, 0.8f);
             _steel = Urp.Lit(new Color(0.78f, 0.80f, 0.84f), 0.85f, 1f);
             // Both materials are built together, so a null dark material stops here and retries on
             // the next build.
@@ -169,7 +169,7 @@ internal class BuzzsawRunner : MonoBehaviour
 
     private void WatchKills()
     {
-        var players = Game.GameManager.Players;
+        var players = GameManager.Players;
         if (players == null) return;
 
         var sawId = (long)_obstacle.NetworkObjectId;

@@ -61,7 +61,7 @@ internal static class TrainHorn
         // reports a peak of 0 rather than letting Max throw.
         float[] data = new float[Math.Min(4096, clip.samples * clip.channels)];
         bool readable = clip.GetData(data, 0);
-        float peak = data.Length == 0 ? 0 : data.Max(v => System.Math.Abs(v));
+        float peak = data.Length == 0 ? 0 : data.Max(v => Math.Abs(v));
         Plugin.Log.LogInfo($"Train Horn sound: {clip.name}, {clip.length:0.00}s, {clip.channels}ch {clip.frequency}Hz, data readable={readable}, peak={peak:0.000}");
     }
 
